@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using Xunit;
@@ -17,7 +18,8 @@ namespace Qualator.Tests
         public void NoServerListening()
         {
             string game = _server.NewTempDir();
-            Patcher p = new Patcher(game, "http://127.0.0.1:" + PatchServer.FreePort() + "/", 2);
+            Patcher p = new Patcher(game, "http://127.0.0.1:"
+                                    + PatchServer.FreePort().ToString(CultureInfo.InvariantCulture) + "/", 2);
 
             Assert.ThrowsAny<Exception>(delegate { p.Run(false); });
             Assert.Empty(Directory.GetFileSystemEntries(game));

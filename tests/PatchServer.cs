@@ -29,12 +29,13 @@ namespace Qualator.Tests
         {
             WebRoot = NewTempDir();
             _nginx = Start("serve.sh", WebRoot, Port.ToString(CultureInfo.InvariantCulture));
+            _nginx.BeginErrorReadLine();         // drained, so its log never blocks it
             for (int i = 0; i < 100; ++i)
             {
                 try { using (new TcpClient("127.0.0.1", Port)) return; }
                 catch (SocketException) { Thread.Sleep(50); }
             }
-            throw new Exception("stand-in server did not start: " + _nginx.StandardError.ReadToEnd());
+            throw new Exception("stand-in server did not start on port " + Port.ToString(CultureInfo.InvariantCulture));
         }
 
         public void Dispose()
