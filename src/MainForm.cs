@@ -57,7 +57,7 @@ namespace Qualator
         }
 
         /// -1 leaves a bar where it is; null leaves a line as it is.
-        void Apply(ProgressInfo p)
+        internal void Apply(ProgressInfo p)
         {
             if (p.Overall >= 0) _overall.Value = p.Overall;
             if (p.Current >= 0) _current.Value = p.Current;
