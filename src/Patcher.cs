@@ -240,7 +240,8 @@ namespace Qualator
             if (threads > todo.Count) threads = todo.Count;   // never more workers than work
             if (threads < 1)          threads = 1;
 
-            object gate     = new object();      // guards doneBytes / index / fatal
+            object gate     = new object();      // guards doneBytes / index / fatal / staging
+            HashSet<string> staging = new HashSet<string>(StringComparer.Ordinal);   // objects staged under their hash
             long doneBytes  = 0;
             int  next       = -1;
             int  completed  = 0;
@@ -267,7 +268,14 @@ namespace Qualator
 
                             string part = Path.Combine(tempDir, want.Hash);
                             long baseDone;
-                            lock (gate) baseDone = doneBytes;
+                            lock (gate)
+                            {
+                                baseDone = doneBytes;
+                                // Files with the same bytes share one object: only the
+                                // first stages it under its hash, so no two threads
+                                // write the same part.
+                                if (!staging.Add(want.Hash)) part += "." + mine.ToString(CultureInfo.InvariantCulture);
+                            }
 
                             Download(want.Hash, part, want.Size,
                                 delegate (long fileBytes) {
@@ -344,9 +352,15 @@ namespace Qualator
                 string.Format(CultureInfo.InvariantCulture, "Updated to version {0}", server), "");
         }
 
+        /// Every path the manifest or state names must stay inside the game
+        /// folder: no "..", no absolute path.
         string FullPath(string rel)
         {
-            return Path.Combine(_root, rel.Replace('/', Path.DirectorySeparatorChar));
+            string full = Path.GetFullPath(Path.Combine(_root, rel.Replace('/', Path.DirectorySeparatorChar)));
+            if (!full.StartsWith(Path.GetFullPath(_root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
+                                 StringComparison.Ordinal))
+                throw new Exception("Path outside the game folder: " + rel);
+            return full;
         }
 
         // ------------------------------------------------------------------
@@ -419,19 +433,26 @@ namespace Qualator
                 onBytes(expected);          // resumed into an already-complete file
                 return;
             }
+            if (have == expected)
+            {
+                File.Delete(part);          // full length but wrong bytes: start over
+                have = 0;
+            }
 
             HttpWebRequest rq = MakeRequest(url);
             if (have > 0) rq.AddRange(have);
 
             using (WebResponse rs = rq.GetResponse())
             using (Stream br = rs.GetResponseStream())
-            // Resumed: append to the partial; otherwise start a fresh file.
+            // Resumed: append to the partial; otherwise, or when the server
+            // ignored the range and sent the whole file, start a fresh file.
             using (FileStream o = new FileStream(part,
-                       have > 0 ? FileMode.Append : FileMode.Create,
+                       have > 0 && ((HttpWebResponse)rs).StatusCode == HttpStatusCode.PartialContent
+                           ? FileMode.Append : FileMode.Create,
                        FileAccess.Write, FileShare.None, 64 * 1024))
             {
                 byte[] buf = new byte[64 * 1024];
-                long done = have;
+                long done = o.Length;
                 int n;
                 while ((n = br.Read(buf, 0, buf.Length)) > 0)
                 {

@@ -14,6 +14,14 @@ namespace Qualator.Tests
 
         public FailureTests(PatchServer server) { _server = server; }
 
+        static void WriteManifest(Site s, string text)
+        {
+            using (GZipStream gz = new GZipStream(
+                       File.Create(Path.Combine(s.Root, "zpatch", "manifest-1.txt.gz")), CompressionMode.Compress))
+            using (StreamWriter w = new StreamWriter(gz))
+                w.Write(text);
+        }
+
         [Fact]
         public void NoServerListening()
         {
@@ -42,14 +50,24 @@ namespace Qualator.Tests
         {
             Site s = _server.NewSite();
             s.Publish(1, "a.txt", "one");
-            using (GZipStream gz = new GZipStream(
-                       File.Create(Path.Combine(s.Root, "zpatch", "manifest-1.txt.gz")), CompressionMode.Compress))
-            using (StreamWriter w = new StreamWriter(gz))
-                w.Write(Site.Hash("one") + "\t3\ta.txt\n");
+            WriteManifest(s, Site.Hash("one") + "\t3\ta.txt\n");
 
             Exception e = Assert.ThrowsAny<Exception>(delegate { s.Run(false); });
             Assert.Contains("Bad manifest", e.Message);
             Assert.Empty(Directory.GetFileSystemEntries(s.Game));
+        }
+
+        [Fact]
+        public void ManifestPathOutsideTheGameFolder()
+        {
+            Site s = _server.NewSite();
+            s.Publish(1, "a.txt", "one");
+            string outside = Path.GetFileName(s.Game) + "-outside.txt";
+            WriteManifest(s, "#zpatch-manifest 1\n" + Site.Hash("one") + "\t3\t../" + outside + "\n");
+
+            Exception e = Assert.ThrowsAny<Exception>(delegate { s.Run(false); });
+            Assert.Contains("outside the game folder", e.Message);
+            Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(s.Game), outside)));
         }
 
         [Fact]

@@ -21,13 +21,17 @@ namespace Qualator.Tests
         [Fact]
         public void FreshInstallWritesEveryFileAndTheState()
         {
+            // Two files with the same bytes are one object, fetched on two threads.
+            string same = new string('s', 4 << 20);
             Site s = _server.NewSite();
-            s.Publish(3, "readme.txt", "hello", "data/levels.txt", "level 1");
+            s.Publish(3, "readme.txt", "hello", "data/levels.txt", "level 1", "a.bin", same, "b.bin", same);
 
             List<ProgressInfo> log = s.Run(false);
 
             Assert.Equal("hello", File.ReadAllText(s.GameFile("readme.txt")));
             Assert.Equal("level 1", File.ReadAllText(s.GameFile("data/levels.txt")));
+            Assert.Equal(same, File.ReadAllText(s.GameFile("a.bin")));
+            Assert.Equal(same, File.ReadAllText(s.GameFile("b.bin")));
             Assert.Contains("#version\t3", File.ReadAllText(s.GameFile("zpatch.state.txt")));
             Assert.Equal("3\r\n", File.ReadAllText(s.GameFile("version.dat")));
             Assert.False(Directory.Exists(s.GameFile(".zpatch_tmp")));
@@ -86,12 +90,14 @@ namespace Qualator.Tests
         {
             string big = new string('x', 3000) + new string('y', 3000);
             Site s = _server.NewSite();
-            s.Publish(1, "big.bin", big, "done.txt", "done", "lost.txt", "lost");
+            s.Publish(1, "big.bin", big, "done.txt", "done", "lost.txt", "lost", "good.txt", "good");
 
-            // A run that stopped half way into big.bin, after journalling two
-            // files of which only one is still on disk.
+            // A run that stopped half way into big.bin, left a full-length
+            // part with the wrong bytes, and journalled two files of which
+            // only one is still on disk.
             string tmp = Directory.CreateDirectory(s.GameFile(".zpatch_tmp")).FullName;
             File.WriteAllText(Path.Combine(tmp, Site.Hash(big)), big.Substring(0, 3000));
+            File.WriteAllText(Path.Combine(tmp, Site.Hash("good")), "BAD!");
             File.WriteAllText(s.GameFile("done.txt"), "done");
             File.WriteAllText(Path.Combine(tmp, "journal.part"),
                 Site.Hash("done") + "\t4\t0\tdone.txt\r\n" + Site.Hash("lost") + "\t4\t0\tlost.txt\r\n");
@@ -100,6 +106,7 @@ namespace Qualator.Tests
             Assert.Equal("Updated to version 1", LastStatus(s.Run(false)));
             Assert.Equal(big, File.ReadAllText(s.GameFile("big.bin")));
             Assert.Equal("lost", File.ReadAllText(s.GameFile("lost.txt")));
+            Assert.Equal("good", File.ReadAllText(s.GameFile("good.txt")));
         }
 
         [Fact]
