@@ -46,7 +46,7 @@ namespace Qualator
         {
             _root    = root;
             _base    = baseUrl.TrimEnd('/');
-            _threads = threads < 1 ? 1 : (threads > 8 ? 8 : threads);
+            _threads = threads < 1 ? 1 : (threads > MaxConnectionLimit ? MaxConnectionLimit : threads);
         }
 
         /// Caps progress callbacks at roughly one every 70 ms, so several
@@ -543,7 +543,7 @@ namespace Qualator
 
             using (StreamWriter w = new StreamWriter(tmp, false, new UTF8Encoding(false)))
             {
-                w.Write("#zpatch-state 1\r\n");
+                w.Write(StateTag + "\r\n");
                 w.Write("#version\t" + version.ToString(CultureInfo.InvariantCulture) + "\r\n");
                 for (int i = 0; i < keys.Count; ++i)
                 {
