@@ -160,7 +160,7 @@ namespace Qualator
             // index, every existing file is hashed once.
             List<string> todo = new List<string>();
             long needBytes = 0;
-            int stat  = 0;
+            int checkedCount = 0;
             int total = manifest.Count;
             foreach (string rel in sorted)
             {
@@ -176,12 +176,12 @@ namespace Qualator
                 if (indexed && have.Hash == want.Hash && File.Exists(path)
                             && new FileInfo(path).Length == want.Size)
                 {
-                    ++stat;
-                    if (stat == 1 || stat % 100 == 0 || stat == total)
-                        Report(1 + (24 * stat / total), 0,
+                    ++checkedCount;
+                    if (checkedCount == 1 || checkedCount % 100 == 0 || checkedCount == total)
+                        Report(1 + (24 * checkedCount / total), 0,
                             string.Format(CultureInfo.InvariantCulture,
                                           "Checking files {0} / {1}",
-                                          stat.ToString("N0", CultureInfo.InvariantCulture),
+                                          checkedCount.ToString("N0", CultureInfo.InvariantCulture),
                                           total.ToString("N0", CultureInfo.InvariantCulture)),
                             rel);
                     continue;
@@ -200,12 +200,12 @@ namespace Qualator
                     needBytes += want.Size;
                 }
 
-                ++stat;
-                if (stat == 1 || stat % 100 == 0 || stat == total)
-                    Report(1 + (24 * stat / total), 0,
+                ++checkedCount;
+                if (checkedCount == 1 || checkedCount % 100 == 0 || checkedCount == total)
+                    Report(1 + (24 * checkedCount / total), 0,
                         string.Format(CultureInfo.InvariantCulture,
                                       "Checking files {0} / {1}",
-                                      stat.ToString("N0", CultureInfo.InvariantCulture),
+                                      checkedCount.ToString("N0", CultureInfo.InvariantCulture),
                                       total.ToString("N0", CultureInfo.InvariantCulture)),
                         rel);
             }
